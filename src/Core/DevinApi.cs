@@ -73,7 +73,7 @@ namespace ModMenuManager.Core
     /// <summary>Client for one existing session of Devin's v3 API.</summary>
     public sealed class DevinClient
     {
-        private const string Base = "https://api.devin.ai/v3/organizations/";
+        private static string Base { get { return (Environment.GetEnvironmentVariable("PHANTOM_DEVIN_URL") ?? "https://api.devin.ai").TrimEnd('/') + "/v3/organizations/"; } }
         /// <summary>
         /// One client is shared by every DevinClient. The 30-second timeout applies to each chat
         /// call.

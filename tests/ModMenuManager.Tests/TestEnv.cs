@@ -25,6 +25,26 @@ namespace ModMenuManager.Tests
 
         public static void Init() { }
 
+        static PhantomServer.Server _server;
+
+        /// <summary>Der Stand-in-Server aus stubs/, einmal je Testlauf; beide Adressen zeigen auf ihn.</summary>
+        public static string Server()
+        {
+            if (_server == null)
+            {
+                var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+                l.Start();
+                int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+                l.Stop();
+                _server = new PhantomServer.Server(port, Dir("server"), "org-test", "devin-test", DevinKey).Start();
+                Environment.SetEnvironmentVariable("PHANTOM_ACCOUNT_URL", _server.Url);
+                Environment.SetEnvironmentVariable("PHANTOM_DEVIN_URL", _server.Url);
+            }
+            return _server.Url;
+        }
+
+        public const string DevinKey = "apk_test_0123456789";
+
         public static string Dir(string name)
         {
             var d = Path.Combine(Root, name + "-" + Guid.NewGuid().ToString("N").Substring(0, 6));
