@@ -1,8 +1,10 @@
-// Stand-in server (stubs/): the account server behind PHANTOM_ACCOUNT_URL and Devin's v3 API behind
-// PHANTOM_DEVIN_URL, on 127.0.0.1. It does the work from what the clients send and keeps its state
+// Stand-in server (stubs/): the account server behind PHANTOM_ACCOUNT_URL (with the catalog's menu
+// downloads under /menus) and Devin's v3 API behind PHANTOM_DEVIN_URL, on 127.0.0.1. It does the work from what the clients send and keeps its state
 // in its data folder. As a licence, sign-in and billing stand-in it never activates an account.
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
@@ -15,6 +17,7 @@ namespace PhantomServer
         readonly HttpListener _listener = new HttpListener();
         readonly AccountApi _accounts;
         readonly DevinApi _devin;
+        readonly string _data;
         public string Url { get; }
 
         /// <summary>Aufruf: PhantomServer.exe &lt;Port&gt; &lt;Datenordner&gt; &lt;Devin-Org&gt; &lt;Devin-Sitzung&gt; &lt;Devin-Schlüssel&gt;</summary>
@@ -34,6 +37,7 @@ namespace PhantomServer
         {
             Url = "http://127.0.0.1:" + port;
             Directory.CreateDirectory(dataDir);
+            _data = dataDir;
             _accounts = new AccountApi(dataDir);
             _devin = new DevinApi(dataDir, Url, org, session, key);
             _listener.Prefixes.Add(Url + "/");
@@ -62,7 +66,31 @@ namespace PhantomServer
         {
             var path = ctx.Request.Url.AbsolutePath.TrimEnd('/');
             if (path.StartsWith("/v3/") || path.StartsWith("/attachments/")) _devin.Handle(ctx, path);
+            else if (path.StartsWith("/menus/") && ctx.Request.HttpMethod == "GET") Menus(ctx, path.Substring(7).Split('/'));
             else _accounts.Handle(ctx, path);
+        }
+
+        // GET /menus/{id} (Version, Notizen, Prüfsummen) und /menus/{id}/{Datei}: aus dem neuesten
+        // Versionsordner unter <Daten>/menus/{id}/{Version}.
+        void Menus(HttpListenerContext ctx, string[] parts)
+        {
+            var root = Path.Combine(_data, "menus", Path.GetFileName(parts[0]));
+            var newest = Directory.Exists(root) ? Directory.GetDirectories(root)
+                .OrderByDescending(Path.GetFileName, Comparer<string>.Create(Catalog.CompareVersions)).FirstOrDefault() : null;
+            var file = newest == null || parts.Length < 2 ? null : Path.Combine(newest, Path.GetFileName(parts[1]));
+            if (newest == null || parts.Length > 2 || (file != null && !File.Exists(file))) { Reply.Send(ctx, 404, Reply.Error("Nicht gefunden.")); return; }
+            if (file != null) { Reply.Send(ctx, 200, File.ReadAllBytes(file), "application/octet-stream"); return; }
+            var files = Directory.GetFiles(newest);
+            var dll = files.FirstOrDefault(f => f.EndsWith(".dll", StringComparison.OrdinalIgnoreCase));
+            var core = files.FirstOrDefault(f => f.EndsWith(".Core.bin", StringComparison.OrdinalIgnoreCase));
+            var notes = Path.Combine(newest, "notes.txt");
+            Reply.Send(ctx, 200, Reply.Json(new RemoteVersion
+            {
+                Version = Path.GetFileName(newest),
+                Notes = File.Exists(notes) ? File.ReadAllText(notes) : null,
+                Sha256 = dll == null ? null : Catalog.Sha256(dll),
+                CoreSha256 = core == null ? null : Catalog.Sha256(core),
+            }));
         }
     }
 

@@ -36,13 +36,15 @@ namespace ModMenuManager.Tests
                 l.Start();
                 int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
                 l.Stop();
-                _server = new PhantomServer.Server(port, Dir("server"), "org-test", "devin-test", DevinKey).Start();
+                ServerData = Dir("server");
+                _server = new PhantomServer.Server(port, ServerData, "org-test", "devin-test", DevinKey).Start();
                 Environment.SetEnvironmentVariable("PHANTOM_ACCOUNT_URL", _server.Url);
                 Environment.SetEnvironmentVariable("PHANTOM_DEVIN_URL", _server.Url);
             }
             return _server.Url;
         }
 
+        public static string ServerData;
         public const string DevinKey = "apk_test_0123456789";
 
         public static string Dir(string name)
