@@ -110,6 +110,7 @@ namespace ModMenuManager.Core
             Directory.CreateDirectory(dir);
             foreach (var s in e.StaleFiles) ModStore.DeletePermanently(Path.Combine(dir, s));
             foreach (var f in e.Files) File.Copy(Path.Combine(tmp, f.FileName), Path.Combine(dir, f.FileName), true);
+            try { Directory.Delete(tmp, true); } catch { }
             ModStore.WriteMarker(g.ModsAsFolders ? dir : Path.Combine(dir, e.Files[0].FileName), new ModMarker { Name = e.Name });
         }
 

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace ModMenuManager.Tests
 {
-    /// <summary>J3, J5 und J7: Steam-Suche, das Hauptfenster (unter Xvfb) und das Starten eines Spiels.</summary>
+    /// <summary>J1, J3, J5 und J7: Anmeldung, Steam-Suche, das Hauptfenster (unter Xvfb) und das Starten eines Spiels.</summary>
     public class MainFormTests
     {
         public MainFormTests() { TestEnv.Server(); }
@@ -23,6 +23,26 @@ namespace ModMenuManager.Tests
         {
             TestEnv.Write(Path.Combine(lib, "steamapps", "appmanifest_" + id + ".acf"),
                 "\"AppState\"\n{\n\t\"appid\"\t\t\"" + id + "\"\n\t\"name\"\t\t\"" + name + "\"\n\t\"installdir\"\t\t\"" + dir + "\"\n}\n");
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task SignIn_PendingAccountGetsTheLoginWindowAndNoAccess()
+        {
+            var s = new AppSettings();
+            await Account.Login(s, "wartend" + Guid.NewGuid().ToString("N").Substring(0, 6), "pw1234", true);
+            string shown = null;
+            var t = new System.Windows.Forms.Timer { Interval = 300 };
+            t.Tick += (o, e) =>
+            {
+                var f = Application.OpenForms.OfType<LoginForm>().FirstOrDefault();
+                if (f == null) return;
+                t.Stop();
+                shown = f.Text + " | " + string.Join(" | ", All(f).OfType<Button>().Where(b => b.Visible).Select(b => b.Text));
+                f.Close();
+            };
+            t.Start();
+            Assert.False(LoginForm.EnsureAccess(s));
+            Assert.Equal("Phantom Panel – Anmelden | Erneut prüfen | Anderes Konto", shown);
         }
 
         [Fact]
