@@ -127,10 +127,13 @@ namespace ModMenuManager.UI
         /// <summary>Spiel aus Ordner oder EXE aufnehmen (gespeichert); ein schon bekanntes wird zurückgegeben.</summary>
         internal GameInfo AddGame(string path, string name = null, string steamAppId = null)
         {
-            var g = GameInfo.FromPath(path, name, steamAppId);
+            return Keep(GameInfo.FromPath(path, name, steamAppId), new SavedGame { Path = path, Name = name, SteamAppId = steamAppId });
+        }
+
+        GameInfo Keep(GameInfo g, SavedGame sg)
+        {
             var known = _games.FirstOrDefault(x => Same(x.Folder, g.Folder));
             if (known != null) return known;
-            var sg = new SavedGame { Path = path, Name = name, SteamAppId = steamAppId };
             Remember(g, sg);
             _s.Games.Add(sg);
             _s.Save();
@@ -159,7 +162,7 @@ namespace ModMenuManager.UI
             try
             {
                 var steam = SteamLocator.FindSteamPath();
-                foreach (var g in SteamLocator.FindGames(steam)) AddGame(g.Folder, g.Name, g.SteamAppId);
+                foreach (var g in SteamLocator.FindGames(steam)) Keep(g, new SavedGame { Path = g.Folder, Name = g.Name, SteamAppId = g.SteamAppId });
                 if (Directory.Exists(GameInfo.DefaultPlutoniumT6)) AddGame(GameInfo.DefaultPlutoniumT6);
                 int found = _games.Count - before;
                 _note.Text = steam == null && found == 0 ? "Steam wurde nicht gefunden."
@@ -223,7 +226,8 @@ namespace ModMenuManager.UI
             if (g == null) return;
             List<ModEntry> mods;
             try { mods = ModStore.List(g); } catch { mods = new List<ModEntry>(); }
-            _banner.Show(g, g.Name, Status(g).Text + (g.LoaderInstalled && g.LoaderVersion != null ? " (" + g.LoaderVersion + ")" : "")
+            var version = g.LoaderInstalled ? g.LoaderVersion : null;
+            _banner.Show(g, g.Name, Status(g).Text + (version != null ? " (" + version + ")" : "")
                 + " · " + (mods.Count == 0 ? "keine Mods" : mods.Count + (mods.Count == 1 ? " Mod" : " Mods")) + " · " + g.Folder);
 
             foreach (Control c in _tools.Controls.Cast<Control>().Where(c => c != _progress).ToList()) c.Dispose();

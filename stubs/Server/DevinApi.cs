@@ -73,8 +73,7 @@ namespace PhantomServer
         void Session(HttpListenerContext ctx)
         {
             var detail = DateTime.UtcNow - _lastMessage < Working ? "working" : "waiting_for_user";
-            Reply.Send(ctx, 200, "{\"status\":\"running\",\"status_detail\":\"" + detail + "\",\"title\":"
-                + DevinClient.JsonString("Sitzung " + _session) + "}");
+            Reply.Send(ctx, 200, Reply.Json(new DevinSessionInfo { Status = "running", StatusDetail = detail, Title = "Sitzung " + _session }));
         }
 
         void Post(HttpListenerContext ctx)
@@ -124,8 +123,7 @@ namespace PhantomServer
             var name = Path.GetFileName(part.Item1);
             Directory.CreateDirectory(Path.Combine(_dir, id));
             File.WriteAllBytes(Path.Combine(_dir, id, name), part.Item2);
-            Reply.Send(ctx, 200, "{\"attachment_id\":\"" + id + "\",\"name\":" + DevinClient.JsonString(name)
-                + ",\"url\":" + DevinClient.JsonString(_url + "/attachments/" + id + "/" + Uri.EscapeDataString(name)) + "}");
+            Reply.Send(ctx, 200, Reply.Json(new DevinUpload { Id = id, Name = name, Url = _url + "/attachments/" + id + "/" + Uri.EscapeDataString(name) }));
         }
 
         void ServeFile(HttpListenerContext ctx, string id, string name)
