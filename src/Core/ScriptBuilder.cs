@@ -150,7 +150,9 @@ namespace ModMenuManager.Core
             string target = existing != null ? existing.Path
                 : ModStore.PrepareFileTarget(g, ModStore.SafeName(mod.Name) + ".gsc", overwriteForeign);
             File.WriteAllText(target, result.GeneratedCode, new UTF8Encoding(false));
-            ModStore.WriteMarker(target, new ModMarker { CustomId = mod.Id, Name = mod.Name });
+            // Eine installierte Vorlage behält beim Neubau ihre Version.
+            var version = existing != null ? ModStore.ReadMarker(target)?.TemplateVersion : null;
+            ModStore.WriteMarker(target, new ModMarker { CustomId = mod.Id, Name = mod.Name, TemplateVersion = version });
             result.OutputPath = target;
         }
     }

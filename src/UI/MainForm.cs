@@ -213,6 +213,7 @@ namespace ModMenuManager.UI
             int i = _games.IndexOf(g);
             // Die Auswahl in der Liste ruft OpenGame erneut auf.
             if (i >= 0 && _list.SelectedIndex != i) { _list.SelectedIndex = i; return; }
+            if (g != _current) _progress.Text = "";
             _current = g;
             RefreshPage();
             Show(_page);

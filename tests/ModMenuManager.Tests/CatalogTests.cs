@@ -93,6 +93,12 @@ namespace ModMenuManager.Tests
             var installed = ModStore.List(g).Single();
             Assert.True(installed.IsCustom);
             Assert.Contains("changeseatbuttonpressed", File.ReadAllText(installed.Path));
+
+            // Ein Neubau im Editor behält die Version der Vorlage.
+            mod.Files[0].Text += "\n// eigene Zeile\n";
+            Assert.True(ScriptBuilder.Build(g, mod, true).Success);
+            Assert.Contains("eigene Zeile", File.ReadAllText(installed.Path));
+            Assert.Equal("1.0", Catalog.InstalledVersion(g, e));
         }
     }
 }
