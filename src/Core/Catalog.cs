@@ -81,6 +81,12 @@ namespace ModMenuManager.Core
             return string.IsNullOrEmpty(v) ? "älter" : v;
         }
 
+        /// <summary>Update fällig: installiert ist "älter" oder die Server-Version ist höher.</summary>
+        public static bool IsOutdated(string have, string remoteVersion)
+        {
+            return have == "älter" || CompareVersions(remoteVersion, have) > 0;
+        }
+
         static ModEntry Installed(GameInfo g, CatalogEntry e)
         {
             if (e.IsTemplate) return ModStore.List(g).FirstOrDefault(m => m.CustomId == e.Id);

@@ -314,8 +314,7 @@ namespace ModMenuManager.UI
                         if (remote?.Version == null) return;
                         // The installed version "älter" always counts as outdated, whatever the
                         // version comparison says.
-                        bool update = have == "älter"
-                            || Catalog.CompareVersions(remote.Version, have) > 0;
+                        bool update = Catalog.IsOutdated(have, remote.Version);
                         // Tasks run in parallel on the thread pool and share this list, so every
                         // add is locked.
                         lock (rows)

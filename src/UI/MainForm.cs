@@ -342,7 +342,7 @@ namespace ModMenuManager.UI
             {
                 var remote = await Catalog.GetRemoteVersion(e);
                 if (card.IsDisposed || remote?.Version == null) return;
-                bool update = have != null && (have == "älter" || Catalog.CompareVersions(remote.Version, have) > 0);
+                bool update = have != null && Catalog.IsOutdated(have, remote.Version);
                 card.Version = remote.Version;
                 card.Status = have == null ? "Nicht installiert – Version " + remote.Version + " verfügbar"
                     : update ? "Update auf " + remote.Version + " (installiert: " + have + ")"
