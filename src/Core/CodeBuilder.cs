@@ -488,13 +488,13 @@ namespace ModMenuManager.Core
             var classes = root.DescendantNodes().OfType<ClassDeclarationSyntax>()
                 .Where(c => types.Any(t => t.Locations.Any(l => l.SourceTree == tree && l.SourceSpan == c.Identifier.Span))).ToList();
             if (classes.Count == 0) return tree;
-            int seq = 0;
             var newRoot = root.ReplaceNodes(classes, (orig, c) =>
             {
-                // seq++ runs before "." + seq is read, so the first class gets the plain guid and
-                // the next ones get ".2", ".3". Example: "modmenumanager.x.5", then
-                // "modmenumanager.x.5.2". The count starts again for each tree.
-                string src = "[global::BepInEx.BepInPlugin(\"" + guid + (seq++ == 0 ? "" : "." + seq) + "\", \"" + Escape(name) + "\", \"1.0.0\")] class X{}";
+                // The number is the class's place among all given types, over every tree, so the
+                // first class gets the plain guid and the next ones get ".2", ".3". Example:
+                // "modmenumanager.x.5", then "modmenumanager.x.5.2", also in another file.
+                int seq = types.FindIndex(t => t.Locations.Any(l => l.SourceTree == tree && l.SourceSpan == orig.Identifier.Span)) + 1;
+                string src = "[global::BepInEx.BepInPlugin(\"" + guid + (seq == 1 ? "" : "." + seq) + "\", \"" + Escape(name) + "\", \"1.0.0\")] class X{}";
                 // The attribute is taken from a throwaway "class X{}" parse. The trailing space
                 // keeps it apart from the class modifiers.
                 AttributeListSyntax al = SyntaxFactory.ParseCompilationUnit(src).DescendantNodes().OfType<AttributeListSyntax>().First().WithTrailingTrivia(SyntaxFactory.Space);

@@ -141,12 +141,13 @@ namespace ModMenuManager.Core
                 string url = Url("/messages?first=100" + (cursor != null ? "&after=" + Uri.EscapeDataString(cursor) : ""));
                 var part = Json.Parse<DevinMessagePage>(await Call(HttpMethod.Get, url).ConfigureAwait(false));
                 if (part != null && part.Items != null) all.AddRange(part.Items);
+                // Every page's end cursor is kept, the last page's too, so the next call starts
+                // after the newest message. A page without one leaves the cursor where it was.
+                if (part != null && !string.IsNullOrEmpty(part.EndCursor)) lastCursor = part.EndCursor;
                 // Reading stops on a null page, a last page, or a page without an end cursor.
                 if (part == null || !part.HasNextPage || string.IsNullOrEmpty(part.EndCursor)) break;
-                lastCursor = cursor = part.EndCursor;
+                cursor = part.EndCursor;
             }
-            // The cursor only moves to end cursors of pages that reported a next page. If there is
-            // only one page, it is still "after".
             return (all, lastCursor);
         }
 

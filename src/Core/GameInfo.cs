@@ -361,9 +361,10 @@ namespace ModMenuManager.Core
             // from ExePath otherwise.
             var exe = IsLua ? ShippingExe : ExePath;     // die eigentliche EXE ist die '*-Shipping.exe' im BIN-Ordner
             var target = Path.GetFileNameWithoutExtension(exe);
+            Process[] procs = null;
             try
             {
-                foreach (var p in Process.GetProcessesByName(target))
+                foreach (var p in procs = Process.GetProcessesByName(target))
                 {
                     try
                     {
@@ -377,6 +378,8 @@ namespace ModMenuManager.Core
                 }
             }
             catch { }
+            // Every process object is released, also after an early return.
+            finally { if (procs != null) foreach (var p in procs) p.Dispose(); }
             return false;
         }
 

@@ -45,9 +45,10 @@ namespace ModMenuManager.Core
                 var ser = new DataContractJsonSerializer(typeof(T));
                 ser.WriteObject(writer, value);
             }
-            // File.Move on .NET Framework does not overwrite, so the old file is deleted first.
-            if (File.Exists(path)) File.Delete(path);
-            File.Move(tmp, path);
+            // File.Move on .NET Framework does not overwrite, so an existing file is swapped in one
+            // step with File.Replace and is never missing in between.
+            if (File.Exists(path)) File.Replace(tmp, path, null);
+            else File.Move(tmp, path);
         }
     }
 }

@@ -61,7 +61,7 @@ namespace ModMenuManager.Core
         }
 
         // main.lua bleibt Haupt-Skript; die anderen erhalten ihren Dateinamen
-        private static string FileName(List<SourceFile> files, int i)
+        private static string FileName(List<SourceFile> files, int i, bool unique = true)
         {
             // The first file named main.lua (any case) becomes the main script; without one, the
             // first file does. For example, an unnamed third file becomes "Code3.lua" and
@@ -74,6 +74,11 @@ namespace ModMenuManager.Core
                 ? "Code" + (i + 1) + ".lua" : Path.GetFileName(files[i].Name);
             if (!name.EndsWith(".lua", StringComparison.OrdinalIgnoreCase))
                 name = Path.GetFileNameWithoutExtension(name) + ".lua";
+            // A second main.lua, or a name an earlier file already has, gets the number instead,
+            // so no file overwrites another.
+            if (unique && (name.Equals("main.lua", StringComparison.OrdinalIgnoreCase)
+                    || Enumerable.Range(0, i).Any(j => FileName(files, j, false).Equals(name, StringComparison.OrdinalIgnoreCase))))
+                name = "Code" + (i + 1) + ".lua";
             return name;
         }
 

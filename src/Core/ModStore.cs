@@ -189,10 +189,11 @@ namespace ModMenuManager.Core
 
         public static ModEntry Find(GameInfo g, string folderName)
         {
-            // The name without extension also counts, so "Foo" finds a single-file "Foo.dll".
+            // The name without extension also counts for single files, so "Foo" finds a
+            // single-file "Foo.dll", but not a folder named "Foo.Bar".
             return List(g).FirstOrDefault(m =>
                     string.Equals(m.FolderName, folderName, StringComparison.OrdinalIgnoreCase)
-                 || string.Equals(Path.GetFileNameWithoutExtension(m.Path), folderName, StringComparison.OrdinalIgnoreCase));
+                 || (!m.IsFolder && string.Equals(Path.GetFileNameWithoutExtension(m.Path), folderName, StringComparison.OrdinalIgnoreCase)));
         }
 
         /// <summary>Legt den Zielordner an. Wirft ModExistsException wenn schon vorhanden (aktiv oder aus).
@@ -259,6 +260,9 @@ namespace ModMenuManager.Core
                 // Cleared so that the grouping loop below does nothing for loose-file games.
                 dlls.Clear();
             }
+            // nameOverride only applies when the batch makes one mod: one DLL group, or one folder
+            // or archive. Otherwise each mod keeps its own name.
+            if (dlls.GroupBy(Path.GetDirectoryName).Count() + rest.Count > 1) nameOverride = null;
             // DLLs picked from the same source folder become one mod folder.
             foreach (var grp in dlls.GroupBy(Path.GetDirectoryName))
             {
@@ -374,6 +378,9 @@ namespace ModMenuManager.Core
 
             // 1) lose .lua-Dateien: zusammen ein Mod; die main.lua (sonst die erste) bestimmt den Namen und wird zu Scripts\main.lua
             var luas = paths.Where(p => File.Exists(p) && p.EndsWith(".lua", StringComparison.OrdinalIgnoreCase)).ToList();
+            // nameOverride only applies when the batch makes one mod: the loose files, or one folder
+            // or archive. Otherwise each mod keeps its own name.
+            if ((luas.Count > 0 ? 1 : 0) + paths.Except(luas).Count() > 1) nameOverride = null;
             if (luas.Count > 0)
             {
                 string main = luas.FirstOrDefault(f => Path.GetFileName(f).Equals("main.lua", StringComparison.OrdinalIgnoreCase)) ?? luas[0];

@@ -33,6 +33,12 @@ namespace ModMenuManager.Tests
             // Neubau: derselbe Ordner; ein fremder Ordner gleichen Namens wird nicht überschrieben.
             Assert.Equal(r.OutputPath, CodeBuilder.Build(g, mod, true).OutputPath);
             Assert.Throws<ModExistsException>(() => CodeBuilder.Build(g, TestEnv.Mod("Mein Mod", OnGui), true));
+
+            // Zwei Plugins ohne [BepInPlugin] in zwei Dateien: jedes bekommt eine eigene GUID.
+            var two = CodeBuilder.Build(g, TestEnv.Mod("Zwei", "class A : BepInEx.BaseUnityPlugin { }", "class B : BepInEx.BaseUnityPlugin { }"), false);
+            Assert.True(two.Success, Dump(two));
+            var guids = Assembly.Load(two.Assembly).GetTypes().SelectMany(t => t.GetCustomAttributes(typeof(BepInEx.BepInPlugin), false)).Select(a => ((BepInEx.BepInPlugin)a).GUID);
+            Assert.Equal(2, guids.Distinct().Count());
         }
 
         [Fact]

@@ -45,6 +45,11 @@ namespace ModMenuManager.Tests
             ModStore.SetEnabled(g, cool, true);
             ModStore.Remove(g, cool);
             Assert.DoesNotContain(ModStore.List(g), m => m.Name == "CoolMenu");
+
+            // „Foo“ ist ein anderer Mod als der Ordner „Foo.Bar“.
+            ModStore.Add(g, new[] { Path.GetDirectoryName(TestEnv.Write(Path.Combine(TestEnv.Dir("a"), "Foo.Bar", "Foo.Bar.dll"))) }, false);
+            ModStore.Add(g, new[] { Path.GetDirectoryName(TestEnv.Write(Path.Combine(TestEnv.Dir("b"), "Foo", "Foo.dll"))) }, false);
+            Assert.Equal(new[] { "Foo", "Foo.Bar" }, ModStore.List(g).Select(m => m.Name).Where(n => n.StartsWith("Foo")).OrderBy(n => n));
         }
 
         [Fact]

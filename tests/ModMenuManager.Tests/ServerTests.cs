@@ -83,9 +83,12 @@ namespace ModMenuManager.Tests
             var (paged, end) = await c.GetMessages(null);
             Assert.True(paged.Count > 100);
             Assert.Equal(paged.Select(m => m.EventId).Distinct().Count(), paged.Count);
-            // Der Cursor setzt an der letzten vollen Seite an.
-            Assert.Equal(paged.Skip(100).Select(m => m.EventId), (await c.GetMessages(end)).Messages.Select(m => m.EventId));
+            // Der Cursor steht nach der letzten Seite: die nächste Abfrage bringt nichts doppelt.
+            Assert.Equal(paged.Last().EventId, end);
+            Assert.Empty((await c.GetMessages(end)).Messages);
             Assert.Equal(paged.Count - 1, (await c.GetMessages(paged[0].EventId)).Messages.Count);
+            await c.Send("Neu");
+            Assert.Equal("Neu", (await c.GetMessages(end)).Messages.Single().Message);
         }
 
         [Fact]
