@@ -234,7 +234,8 @@ namespace ModMenuManager.UI
         protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
         {
             if (keyData == Keys.F5) { Build(true, false); return true; }
-            if (keyData == (Keys.Control | Keys.S)) { SaveMod(); _detected.Text = "Gespeichert."; return true; }
+            // Like the save button, Ctrl+S waits while a build reads the files.
+            if (keyData == (Keys.Control | Keys.S)) { if (!_busy) { SaveMod(); _detected.Text = "Gespeichert."; } return true; }
             return base.ProcessCmdKey(ref msg, keyData);
         }
 
@@ -261,7 +262,9 @@ namespace ModMenuManager.UI
             // keeps a second build from starting while one is awaited.
             if (_busy) return;
             _busy = true;
-            _buttons.Enabled = false; UseWaitCursor = true;
+            // The file list and its buttons (their panel is _files.Parent) are locked too, so no
+            // file changes while the build reads them.
+            _buttons.Enabled = _files.Parent.Enabled = false; UseWaitCursor = true;
             _messages.Items.Clear();
             _detected.ForeColor = Theme.Dim; _detected.Text = install ? "Wird gebaut und installiert …" : "Wird geprüft …";
             try
@@ -307,7 +310,7 @@ namespace ModMenuManager.UI
                 }
             }
             catch (Exception ex) { _detected.Text = ""; Ui.ShowError(this, ex); }
-            finally { _busy = false; _buttons.Enabled = true; UseWaitCursor = false; }
+            finally { _busy = false; _buttons.Enabled = _files.Parent.Enabled = true; UseWaitCursor = false; }
         }
 
         private void ShowResult(BuildResult r, bool install)

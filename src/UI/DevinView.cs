@@ -405,9 +405,10 @@ namespace ModMenuManager.UI
         async void Send()
         {
             var text = _input.Text.Trim();
-            // Nothing happens when there is neither text nor a file, or when no key can be
-            // decrypted.
-            if ((text.Length == 0 && _pending.Count == 0) || Token == null) return;
+            // Nothing happens when there is neither text nor a file, when no key can be
+            // decrypted, or while a send is still running (its button is disabled; Enter lands here
+            // too).
+            if ((text.Length == 0 && _pending.Count == 0) || Token == null || !_send.Enabled) return;
             _send.Enabled = false;
             try
             {

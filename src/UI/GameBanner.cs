@@ -12,6 +12,7 @@ namespace ModMenuManager.UI
         GameInfo _game;
         readonly Timer _fade = new Timer { Interval = 15 };
         float _alpha = 1;
+        readonly Action<GameInfo> _artLoaded;
         public string Subtitle;
 
         public GameBanner()
@@ -22,7 +23,8 @@ namespace ModMenuManager.UI
             Height = 170;
             // Alpha rises 0.08 per 15 ms tick, so a full fade takes 13 ticks, about 195 ms.
             _fade.Tick += delegate { _alpha = Math.Min(1, _alpha + 0.08f); Invalidate(); if (_alpha >= 1) _fade.Stop(); };
-            GameArt.Loaded += delegate(GameInfo g)
+            // Kept in a field so Dispose can take it off the static event again.
+            GameArt.Loaded += _artLoaded = delegate(GameInfo g)
             {
                 // Artwork that arrives for the game already shown restarts the fade, so it appears
                 // gradually. Loads for other games are ignored.
@@ -94,7 +96,7 @@ namespace ModMenuManager.UI
 
         protected override void Dispose(bool disposing)
         {
-            if (disposing) _fade.Dispose();
+            if (disposing) { _fade.Dispose(); GameArt.Loaded -= _artLoaded; }
             base.Dispose(disposing);
         }
     }

@@ -324,7 +324,7 @@ namespace ModMenuManager.UI
 
         protected override void Dispose(bool disposing)
         {
-            if (disposing) _anim.Dispose();
+            if (disposing) { _anim.Dispose(); GameArt.Loaded -= OnArtLoaded; }
             base.Dispose(disposing);
         }
 

@@ -43,13 +43,15 @@ namespace ModMenuManager.UI
             int y = 18;
             if (Badge != null)
             {
-                HomeView.Pill(g, new Rectangle(18, y, 128, 22), Badge, new Font("Segoe UI Semibold", 7.5F),
-                    Color.FromArgb(40, acc), Gfx.Mix(acc, Color.White, .3f), Color.FromArgb(110, acc));
+                using (var bf = new Font("Segoe UI Semibold", 7.5F))
+                    HomeView.Pill(g, new Rectangle(18, y, 128, 22), Badge, bf,
+                        Color.FromArgb(40, acc), Gfx.Mix(acc, Color.White, .3f), Color.FromArgb(110, acc));
                 y += 34;
             }
             // Without a badge, 120 px on the right stay free for the Link text.
-            TextRenderer.DrawText(g, Title, new Font("Segoe UI Semibold", 11.5F), new Rectangle(18, y, Width - 36 - (Badge == null ? 120 : 0), 24), Theme.Text,
-                TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
+            using (var tf = new Font("Segoe UI Semibold", 11.5F))
+                TextRenderer.DrawText(g, Title, tf, new Rectangle(18, y, Width - 36 - (Badge == null ? 120 : 0), 24), Theme.Text,
+                    TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
             // In news mode the Link is drawn at the bottom as a call to action instead.
             if (Badge == null && !string.IsNullOrEmpty(Link))
                 TextRenderer.DrawText(g, Link, Theme.Small, new Rectangle(Width - 140, y + 3, 122, 20), acc, TextFormatFlags.Right | TextFormatFlags.NoPrefix);

@@ -463,14 +463,16 @@ namespace ModMenuManager.UI
         /// </summary>
         private float _alpha = 1f;                 // sanftes Einblenden, sobald das Artwork geladen ist
         private readonly Timer _fade = new() { Interval = 15 };
+        private readonly Action<GameInfo> _artLoaded;
 
         public HeroCard()
         {
             // Steps of 0.08 every 15 ms reach full opacity after 13 ticks, about 195 ms.
             _fade.Tick += (s, e) => { _alpha = Math.Min(1f, _alpha + 0.08f); Invalidate(); if (_alpha >= 1f) _fade.Stop(); };
             // Loaded arrives on a worker thread, so BeginInvoke moves the fade onto the UI thread.
-            // Only the same GameInfo instance restarts the fade.
-            GameArt.Loaded += g => { if (ReferenceEquals(g, Game) && IsHandleCreated && !IsDisposed) BeginInvoke(new Action(() => { _alpha = 0f; _fade.Start(); })); };
+            // Only the same GameInfo instance restarts the fade. The handler is kept so Dispose can
+            // take it off the static event again.
+            GameArt.Loaded += _artLoaded = g => { if (ReferenceEquals(g, Game) && IsHandleCreated && !IsDisposed) BeginInvoke(new Action(() => { _alpha = 0f; _fade.Start(); })); };
         }
 
         protected override void OnPaint(PaintEventArgs e)
@@ -505,8 +507,9 @@ namespace ModMenuManager.UI
                 using (var p = new Pen(System.Drawing.Color.FromArgb(60, Theme.Lime))) g.DrawPath(p, path);
             }
 
-            HomeView.Pill(g, new System.Drawing.Rectangle(22, 20, 136, 22), "✦  ZULETZT GESPIELT", new System.Drawing.Font("Segoe UI Semibold", 7.5f),
-                System.Drawing.Color.FromArgb(30, Theme.Lime), Theme.Lime, System.Drawing.Color.FromArgb(90, Theme.Lime));
+            using (var pf = new System.Drawing.Font("Segoe UI Semibold", 7.5f))
+                HomeView.Pill(g, new System.Drawing.Rectangle(22, 20, 136, 22), "✦  ZULETZT GESPIELT", pf,
+                    System.Drawing.Color.FromArgb(30, Theme.Lime), Theme.Lime, System.Drawing.Color.FromArgb(90, Theme.Lime));
 
             using (var f = new System.Drawing.Font("Segoe UI Semibold", 19f))
                 TextRenderer.DrawText(g, Game?.Name ?? "Noch kein Spiel", f, new System.Drawing.Rectangle(20, 50, (int)(Width * 0.55f), 38),
@@ -536,7 +539,7 @@ namespace ModMenuManager.UI
         }
         protected override void Dispose(bool disposing)
         {
-            if (disposing) _fade.Dispose();
+            if (disposing) { _fade.Dispose(); GameArt.Loaded -= _artLoaded; }
             base.Dispose(disposing);
         }
     }

@@ -27,8 +27,9 @@ namespace ModMenuManager.UI
             {
                 var g = e.Graphics; Gfx.Quality(g);
                 using (var p = Gfx.Round(new RectangleF(0, 8, 40, 40), 10)) using (var b = new SolidBrush(Theme.Violet)) g.FillPath(b, p);
-                TextRenderer.DrawText(g, "P", new Font("Segoe UI Semibold", 15), new Rectangle(0, 8, 40, 40),
-                    Color.FromArgb(20, 18, 30), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
+                using (var pf = new Font("Segoe UI Semibold", 15))
+                    TextRenderer.DrawText(g, "P", pf, new Rectangle(0, 8, 40, 40),
+                        Color.FromArgb(20, 18, 30), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                 using (var f = new Font("Segoe UI Semibold", 18)) TextRenderer.DrawText(g, "phantom panel", f, new Point(52, 6), Theme.Text);
                 TextRenderer.DrawText(g, "Mit deinem Konto anmelden", Theme.Small, new Point(55, 38), Theme.Dim);
             };
@@ -42,7 +43,8 @@ namespace ModMenuManager.UI
             _pw.UseSystemPasswordChar = true;
             // SuppressKeyPress keeps Enter from reaching the single-line box, which would
             // otherwise beep.
-            _pw.KeyDown += (o, e) => { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; Go(false); } };
+            // While a request runs Busy has disabled the button, and Enter waits too.
+            _pw.KeyDown += (o, e) => { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; if (_login.Enabled) Go(false); } };
 
             _login = Btn("Anmelden", 30, 245, 170, true, (o, e) => Go(false));
             _register = Btn("Konto erstellen", 220, 245, 170, false, (o, e) => Go(true));
@@ -53,7 +55,7 @@ namespace ModMenuManager.UI
 
             // Code einloesen + Abo kaufen (erst sichtbar, wenn das Abo erlaubt ist)
             _code = Box(396); _code.Width = 210; _code.CharacterCasing = CharacterCasing.Upper;
-            _code.KeyDown += (o, e) => { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; Redeem(); } };
+            _code.KeyDown += (o, e) => { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; if (_redeem.Enabled) Redeem(); } };
             _redeem = Btn("Code einlösen", 250, 392, 140, false, (o, e) => Redeem());
             _buy = Btn("Abo kaufen (9,99 € / Monat)", 30, 444, 360, true, (o, e) => Buy());
 
@@ -116,8 +118,8 @@ namespace ModMenuManager.UI
 
         private void Busy(bool on)
         {
-            // All buttons are locked during a request, so a second click cannot start a parallel
-            // one.
+            // All buttons are locked during a request, so a second click, or Enter in the password
+            // or code box, cannot start a parallel one.
             foreach (var b in new[] { _login, _register, _retry, _logout, _buy, _redeem }) b.Enabled = !on;
             UseWaitCursor = on;
         }
