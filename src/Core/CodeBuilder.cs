@@ -590,14 +590,14 @@ namespace ModMenuManager.Core
                 if (!NamespaceExists(c, ns)) continue;
                 var t = CSharpSyntaxTree.ParseText("global using " + ns + ";", ParseOptions, "<using " + ns + ">", Encoding.UTF8);
                 var next = c.AddSyntaxTrees(t);
-                var d2 = next.GetDiagnostics();
-                int count = d2.Count(d => d.Severity == DiagnosticSeverity.Error);
+                var nextDiags = next.GetDiagnostics();
+                int count = nextDiags.Count(d => d.Severity == DiagnosticSeverity.Error);
                 // A using is kept only if the error count strictly drops and it brings in no
                 // CS0104 ambiguity. If CS0104 was already present before any using was tried, this
                 // check no longer blocks anything.
-                if (count < best && !d2.Any(x => x.Id == "CS0104" && !diags.Any(o => o.Id == "CS0104")))
+                if (count < best && !nextDiags.Any(x => x.Id == "CS0104" && !diags.Any(o => o.Id == "CS0104")))
                 {
-                    c = next; best = count; diags = d2; added.Add(ns);
+                    c = next; best = count; diags = nextDiags; added.Add(ns);
                     if (!diags.Any(missing)) break;
                 }
             }

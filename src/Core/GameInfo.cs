@@ -253,7 +253,7 @@ namespace ModMenuManager.Core
                 return ug;
             }
 
-            var g2 = new GameInfo { Folder = folder, SteamAppId = steamAppId };
+            var game = new GameInfo { Folder = folder, SteamAppId = steamAppId };
             var dataDirs = Directory.GetDirectories(folder, "*_Data");
             string exe = null;
             // An explicitly chosen EXE takes precedence over the one derived from a _Data folder.
@@ -273,13 +273,13 @@ namespace ModMenuManager.Core
                 // several _Data directories resolves to the right one.
                 if (exe != null && string.Equals(Path.GetFileNameWithoutExtension(exe), baseName, StringComparison.OrdinalIgnoreCase))
                 {
-                    g2.DataDir = d;
+                    game.DataDir = d;
                     break;
                 }
             }
             // With no matching name, the first _Data folder is used. DataDir stays null when there
             // are none, and that makes IsUnity depend on UnityPlayer.dll.
-            if (g2.DataDir == null && dataDirs.Length > 0) g2.DataDir = dataDirs[0];
+            if (game.DataDir == null && dataDirs.Length > 0) game.DataDir = dataDirs[0];
 
             // Fallback is the first EXE that is not the Unity crash handler. It is null if the
             // folder has none.
@@ -287,16 +287,16 @@ namespace ModMenuManager.Core
                 exe = Directory.GetFiles(folder, "*.exe")
                                .Where(f => !Path.GetFileName(f).StartsWith("UnityCrashHandler", StringComparison.OrdinalIgnoreCase))
                                .FirstOrDefault();
-            g2.ExePath = exe;
+            game.ExePath = exe;
 
             // DetectLoader temporarily assigns g.Loader, and this line then sets the returned
             // value.
-            g2.Loader = DetectLoader(g2);
+            game.Loader = DetectLoader(game);
             // Name order: the explicit name, then the EXE name, then the folder name.
-            g2.Name = !string.IsNullOrWhiteSpace(name) ? name
+            game.Name = !string.IsNullOrWhiteSpace(name) ? name
                      : exe != null ? Path.GetFileNameWithoutExtension(exe)
                      : Path.GetFileName(folder);
-            return g2;
+            return game;
         }
 
         /// <summary>Wurzel eines Unreal-Spiels (Engine-Ordner und '*-Shipping.exe'), gesucht ab FOLDER
@@ -341,10 +341,10 @@ namespace ModMenuManager.Core
         static ModLoader DetectLoader(GameInfo g)
         {
             // Melon installed alone gives MelonLoader. BepInEx installed alone gives BepInEx.
-            g.Loader = ModLoader.MelonLoader; var both = g.MelonInstalled;
+            g.Loader = ModLoader.MelonLoader; var melon = g.MelonInstalled;
             g.Loader = ModLoader.BepInEx; var bep = g.BepInExInstalled;
-            if (both && !bep) return ModLoader.MelonLoader;
-            if (bep && !both) return ModLoader.BepInEx;
+            if (melon && !bep) return ModLoader.MelonLoader;
+            if (bep && !melon) return ModLoader.BepInEx;
             // The KnownGames lookup uses the EXE name without extension, case-insensitively. For
             // example, "repo.exe" maps to BepInEx.
             if (g.ExePath != null && KnownGames.TryGetValue(Path.GetFileNameWithoutExtension(g.ExePath), out var known))
@@ -422,9 +422,9 @@ namespace ModMenuManager.Core
                     fs.Position = e;
                     if (br.ReadUInt32() != 0x00004550) return null;   // "PE\0\0"
                     // The Machine field directly follows the PE signature.
-                    ushort magic = br.ReadUInt16();
-                    if (magic == 0x8664 || magic == 0xAA64) return true;  // x64 / ARM64
-                    if (magic == 0x014C) return false;                    // x86
+                    ushort machine = br.ReadUInt16();
+                    if (machine == 0x8664 || machine == 0xAA64) return true;  // x64 / ARM64
+                    if (machine == 0x014C) return false;                    // x86
                     return null;
                 }
             }

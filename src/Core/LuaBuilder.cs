@@ -284,15 +284,15 @@ namespace ModMenuManager.Core
             }
             else dir = Path.Combine(g.PluginsDir, safeName);
 
-            var scripts2 = Path.Combine(dir, "Scripts");
-            Directory.CreateDirectory(scripts2);
+            var scripts = Path.Combine(dir, "Scripts");
+            Directory.CreateDirectory(scripts);
             // false means no byte order mark is written at the start of the file.
             UTF8Encoding utf8 = new UTF8Encoding(false);
             for (int f = 0; f < files.Count; f++)
             {
                 // Line ends are normalized to LF.
                 string text = files[f].Text.Replace("\r\n", "\n");
-                File.WriteAllText(Path.Combine(scripts2, FileName(files, f)), text, utf8);
+                File.WriteAllText(Path.Combine(scripts, FileName(files, f)), text, utf8);
             }
 
             ModStore.WriteMarker(dir, new ModMarker { CustomId = mod.Id, Name = mod.Name });
@@ -301,7 +301,7 @@ namespace ModMenuManager.Core
             if (existing == null || existing.Enabled) ModStore.EnableLua(g, dir);
             // FileName always assigns main.lua to exactly one file, so this path exists after the
             // writes above.
-            result.OutputPath = Path.Combine(scripts2, "main.lua");
+            result.OutputPath = Path.Combine(scripts, "main.lua");
         }
     }
 }
