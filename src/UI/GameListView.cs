@@ -300,11 +300,11 @@ namespace ModMenuManager.UI
             TextRenderer.DrawText(g, game.Name, Theme.Bold, new Rectangle(tx, (int)r.Y + 11, tw, 22),
                 Theme.Text, TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
             // With no Status callback a row shows an empty status and a dim dot.
-            var st2 = Status != null ? Status(game) : ("", Theme.Dim);
-            using (var b = new SolidBrush(st2.Item2))
+            (string Text, Color Color) status = Status != null ? Status(game) : ("", Theme.Dim);
+            using (var b = new SolidBrush(status.Color))
                 g.FillEllipse(b, tx + 1, r.Y + 41, 7, 7);
-            TextRenderer.DrawText(g, st2.Item1, Theme.Small, new Rectangle(tx + 12, (int)r.Y + 36, tw - 12, 18),
-                Gfx.Mix(st2.Item2, Theme.Dim, 0.25f), TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
+            TextRenderer.DrawText(g, status.Text, Theme.Small, new Rectangle(tx + 12, (int)r.Y + 36, tw - 12, 18),
+                Gfx.Mix(status.Color, Theme.Dim, 0.25f), TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
         }
 
         static string Initials(string n)

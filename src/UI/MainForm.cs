@@ -319,7 +319,7 @@ namespace ModMenuManager.UI
             var btn = Theme.Button(have == null ? "Installieren" : "Aktualisieren", null, primary: true);
             var card = new MenuInfoCard(new Control[] { btn })
             {
-                Title = e.Name, Description = e.Description, Controls2 = e.Controls, Features = e.Features, Changes = e.Changes, Version = e.Version,
+                Title = e.Name, Description = e.Description, ControlsText = e.Controls, Features = e.Features, Changes = e.Changes, Version = e.Version,
                 Status = have == null ? "Nicht installiert" : "Installiert: " + have,
                 Stripe = e.IsTemplate ? Theme.Violet : Theme.Accent,
             };

@@ -15,7 +15,7 @@ namespace ModMenuManager.UI
         /// Display data set by the caller. Height depends on it, so Relayout has to run after a
         /// change.
         /// </summary>
-        public string Title, Status, Description, Controls2, Version;
+        public string Title, Status, Description, ControlsText, Version;
         public Color StatusColor = Theme.Dim, Stripe = Theme.Accent;
         public string[] Features = new string[0], Changes = new string[0];
         readonly FlowLayoutPanel _buttons;
@@ -74,10 +74,10 @@ namespace ModMenuManager.UI
             int x = 24, w = Math.Max(200, width - x - Pad), y = 14;
             var bp = _buttons.GetPreferredSize(Size.Empty);
             // For example, w 358 and a 150 px button bar leave 198 px for title and status.
-            int zw = w - bp.Width - 10;  // die Schaltflächen liegen oben rechts, der Titel weicht ihnen also aus
-            Draw(Title, Theme.Bold, Theme.Text, x, y, zw, 22, Line);
+            int titleWidth = w - bp.Width - 10;  // die Schaltflächen liegen oben rechts, der Titel weicht ihnen also aus
+            Draw(Title, Theme.Bold, Theme.Text, x, y, titleWidth, 22, Line);
             y += 24;
-            Draw(Status, Theme.Small, StatusColor, x, y, zw, Pad, Line);
+            Draw(Status, Theme.Small, StatusColor, x, y, titleWidth, 18, Line);
             // The body starts below the status line or below the button bar, whichever is lower.
             y = Math.Max(y + 22, 14 + Math.Max(bp.Height, _buttons.Height) + 10);
             if (!string.IsNullOrEmpty(Description))
@@ -103,11 +103,11 @@ namespace ModMenuManager.UI
                 }
                 y = rowY + 26;
             }
-            if (!string.IsNullOrEmpty(Controls2))
+            if (!string.IsNullOrEmpty(ControlsText))
             {
                 y = Header(g, "STEUERUNG", x, y);
-                int h = TextRenderer.MeasureText(Controls2, Theme.Small, new Size(w, 0), Wrap).Height;
-                Draw(Controls2, Theme.Small, Theme.Text, x, y, w, h, Wrap);
+                int h = TextRenderer.MeasureText(ControlsText, Theme.Small, new Size(w, 0), Wrap).Height;
+                Draw(ControlsText, Theme.Small, Theme.Text, x, y, w, h, Wrap);
                 y += h + 8;
             }
             if (Changes.Length > 0)
