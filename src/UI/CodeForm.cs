@@ -82,7 +82,7 @@ namespace ModMenuManager.UI
             // ---- Editor ----
             _code = new TextBox { Multiline = true, AcceptsTab = true, AcceptsReturn = true, WordWrap = false, ScrollBars = ScrollBars.Both, MaxLength = 0, Dock = DockStyle.Fill, BackColor = Color.FromArgb(14, 20, 30), ForeColor = Color.FromArgb(214, 226, 240), BorderStyle = BorderStyle.FixedSingle, Font = Theme.Mono, HideSelection = false };
             _code.TextChanged += delegate { _dirty = true; };
-            _code.KeyDown += new KeyEventHandler(CodeKeyDown);
+            _code.KeyDown += CodeKeyDown;
             _code.KeyUp += delegate { UpdatePos(); };
             _code.MouseUp += delegate { UpdatePos(); };
             var codePanel = new Panel { Dock = DockStyle.Fill, Padding = new Padding(0, 6, 14, 0) };
@@ -115,7 +115,7 @@ namespace ModMenuManager.UI
             RefreshFiles(0);
             // The form opens clean, even when a sample file was just added to a new mod.
             _dirty = false;
-            FormClosing += new FormClosingEventHandler(OnClosingAsk);
+            FormClosing += OnClosingAsk;
         }
 
         // ------------------------------------------------------------------
@@ -301,7 +301,7 @@ namespace ModMenuManager.UI
                         // Build time and detected kinds are stored, and saved again, only after a
                         // successful install.
                         _mod.LastBuilt = DateTime.Now;
-                        _mod.Detected = string.Join("; ", r.Detected.ToArray());
+                        _mod.Detected = string.Join("; ", r.Detected);
                         SaveMod();
                     }
                     // Launch only follows a successful build. It is only requested together with

@@ -468,7 +468,7 @@ namespace ModMenuManager.UI
 
         Label Bubble(DevinMessage m)
         {
-            var l = new Label
+            return new Label
             {
                 Text = (m.FromDevin ? "Devin" : "Du") + "  ·  " +
                        DateTimeOffset.FromUnixTimeSeconds(m.CreatedAt > 1_000_000_000_000 ? m.CreatedAt / 1000 : m.CreatedAt).ToLocalTime().ToString("dd.MM. HH:mm") +
@@ -482,7 +482,6 @@ namespace ModMenuManager.UI
                 Padding = new Padding(12, 9, 12, 9),
                 Margin = new Padding(0, 0, 0, 10),
             };
-            return l;
         }
 
         void FitBubbles()

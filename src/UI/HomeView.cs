@@ -92,9 +92,8 @@ namespace ModMenuManager.UI
                 var appDir = System.IO.Path.Combine(lib, appId);
                 foreach (var n in names)
                 {
-                    // This rebuilds n unchanged, so for app 123 and "header.jpg" it checks
-                    // librarycache\123_header.jpg.
-                    var direct = System.IO.Path.Combine(lib, appId + "_" + System.IO.Path.GetFileNameWithoutExtension(n) + System.IO.Path.GetExtension(n));
+                    // For app 123 and "header.jpg" it checks librarycache\123_header.jpg.
+                    var direct = System.IO.Path.Combine(lib, appId + "_" + n);
                     if (System.IO.File.Exists(direct)) return Read(direct);
                     if (System.IO.Directory.Exists(appDir))
                     {
@@ -192,7 +191,6 @@ namespace ModMenuManager.UI
             _title = Theme.Label("", new System.Drawing.Font("Segoe UI Semibold", 20f));
             _sub = Theme.Label("Deine Spiele, deine Modmenüs — alles an einem Ort.", Theme.Normal, Theme.Dim);
             _ready = Theme.Label("●  Alle Systeme bereit", Theme.Small, Theme.Dim);
-            _ready.Paint += (s, e) => { };
             _libTitle = Theme.Label("Deine Bibliothek", new System.Drawing.Font("Segoe UI Semibold", 12.5f));
             _libCount = Theme.Label("", Theme.Small, Theme.Dim);
             foreach (Control c in new Control[] { _hub, _title, _sub, _ready, _libTitle, _libCount, _hero, _news, _tip })

@@ -57,7 +57,7 @@ namespace ModMenuManager.UI
             _code = Box(396); _code.Width = 210; _code.CharacterCasing = CharacterCasing.Upper;
             _code.KeyDown += (o, e) => { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; if (_redeem.Enabled) Redeem(); } };
             _redeem = Btn("Code einlösen", 250, 392, 140, false, (o, e) => Redeem());
-            _buy = Btn("Abo kaufen (9,99 € / Monat)", 30, 444, 360, true, (o, e) => Buy());
+            _buy = Btn("Abo kaufen (" + Account.Price + ")", 30, 444, 360, true, (o, e) => Buy());
 
             _msg = new Label { Location = new Point(30, 292), Size = new Size(360, 95), ForeColor = Theme.Dim, Font = Theme.Normal };
             Controls.Add(_msg);
@@ -97,7 +97,7 @@ namespace ModMenuManager.UI
 
         private Button Btn(string text, int x, int y, int w, bool primary, EventHandler click)
         {
-            var b = Theme.Button(text, click, primary, primary ? (Color?)Theme.Violet : null);
+            var b = Theme.Button(text, click, primary, primary ? Theme.Violet : null);
             b.AutoSize = false; b.Location = new Point(x, y); b.Size = new Size(w, 36); Controls.Add(b);
             return b;
         }
