@@ -113,8 +113,8 @@ namespace ModMenuManager.Core
                 });
             // Let the pasted code use internal members of the game's assemblies.
             options = IgnoreAccessibility(options);
-            // This compilation is only used for checks and analysis. It is rebuilt at line 184
-            // after the trees change.
+            // This compilation is only used for checks and analysis. It is rebuilt below after
+            // the trees change.
             var compilation = CSharpCompilation.Create(projectName, trees, refs, options);
 
             if (compilation.GetTypeByMetadataName("UnityEngine.MonoBehaviour") == null)
@@ -557,7 +557,7 @@ namespace ModMenuManager.Core
                 sb.AppendLine("[assembly: global::System.Runtime.CompilerServices.IgnoresAccessChecksTo(\"" + asm + "\")]");
             }
             sb.AppendLine("namespace System.Runtime.CompilerServices {");
-            // This is a text search over the trees. At line 185 the compilation is fresh and holds
+            // This is a text search over the trees. Both callers pass a fresh compilation that holds
             // no earlier support tree, so the declaration isn't added twice.
             if (!c.SyntaxTrees.Any(t => t.ToString().Contains("class IgnoresAccessChecksToAttribute")))
             {

@@ -36,7 +36,7 @@ namespace ModMenuManager.Core
             for (int i = 0; i < files.Count; i++)
                 Check(FileName(files, i), files[i].Text, r);
 
-            // LUA-1: enthält der Code überhaupt etwas von UE4SS?
+            // Enthält der Code überhaupt etwas von UE4SS?
             // Sonst startet er einmal, macht nichts und wird still beendet.
             string all = string.Join("\n", files.Select(f => f.Text));
             // Searches the raw text, so a name inside a comment or string also counts.

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace ModMenuManager.Tests
 {
-    /// <summary>J6: eigener Code über CodeBuilder.Build – C# für BepInEx und MelonLoader, GSC und Lua.</summary>
+    /// <summary>Eigener Code über CodeBuilder.Build – C# für BepInEx und MelonLoader, GSC und Lua.</summary>
     public class BuilderTests
     {
         const string OnGui = "void OnGUI()\r\n{\r\n    GUI.Label(new Rect(20, 20, 400, 30), \"Hallo aus meinem ModMenu!\");\r\n}\r\n";

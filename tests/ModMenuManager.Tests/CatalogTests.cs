@@ -8,7 +8,7 @@ using Xunit;
 
 namespace ModMenuManager.Tests
 {
-    /// <summary>J9: Katalog – Zuordnung, Versionen, Installieren und Aktualisieren.</summary>
+    /// <summary>Katalog – Zuordnung, Versionen, Installieren und Aktualisieren.</summary>
     public class CatalogTests
     {
         public CatalogTests() { TestEnv.Server(); }

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace ModMenuManager.Tests
 {
-    /// <summary>J12: eigene Mods speichern und laden, JSON-Dateien.</summary>
+    /// <summary>Eigene Mods speichern und laden, JSON-Dateien.</summary>
     public class CustomModStoreTests
     {
         public CustomModStoreTests() { TestEnv.Init(); }

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace ModMenuManager.Tests
 {
-    /// <summary>J10: Loader aus dem heruntergeladenen Archiv entpacken (der Download selbst geht an GitHub).</summary>
+    /// <summary>Loader aus dem heruntergeladenen Archiv entpacken (der Download selbst geht an GitHub).</summary>
     public class LoaderInstallerTests
     {
         public LoaderInstallerTests() { TestEnv.Init(); }

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace ModMenuManager.Tests
 {
-    /// <summary>J1, J3, J5 und J7: Anmeldung, Steam-Suche, das Hauptfenster (unter Xvfb) und das Starten eines Spiels.</summary>
+    /// <summary>Anmeldung, Steam-Suche, das Hauptfenster (unter Xvfb) und das Starten eines Spiels.</summary>
     public class MainFormTests
     {
         public MainFormTests() { TestEnv.Server(); }

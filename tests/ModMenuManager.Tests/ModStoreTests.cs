@@ -5,7 +5,7 @@ using Xunit;
 
 namespace ModMenuManager.Tests
 {
-    /// <summary>J11: Mods hinzufügen, auflisten, an- und ausschalten, entfernen.</summary>
+    /// <summary>Mods hinzufügen, auflisten, an- und ausschalten, entfernen.</summary>
     public class ModStoreTests
     {
         public ModStoreTests() { TestEnv.Init(); }

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace ModMenuManager.Tests
 {
-    /// <summary>J2 und J8: Konto- und Devin-Client gegen den Stand-in-Server.</summary>
+    /// <summary>Konto- und Devin-Client gegen den Stand-in-Server.</summary>
     public class ServerTests
     {
         public ServerTests() { TestEnv.Server(); }
