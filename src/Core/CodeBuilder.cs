@@ -552,7 +552,7 @@ namespace ModMenuManager.Core
             // Every non-framework reference gets IgnoresAccessChecksTo, to go with the binder flag
             // set in IgnoreAccessibility.
             foreach (string asm in refs.OfType<PortableExecutableReference>().Select(r => Path.GetFileNameWithoutExtension(r.FilePath))
-                .ToList().Where(n => !Regex.IsMatch(n, @"^(mscorlib|netstandard|System(\..*)?|Microsoft\..*|Mono\..*)$", RegexOptions.IgnoreCase)))
+                .Where(n => !Regex.IsMatch(n, @"^(mscorlib|netstandard|System(\..*)?|Microsoft\..*|Mono\..*)$", RegexOptions.IgnoreCase)))
             {
                 sb.AppendLine("[assembly: global::System.Runtime.CompilerServices.IgnoresAccessChecksTo(\"" + asm + "\")]");
             }
